@@ -64,11 +64,12 @@ public class MongoReporitory : IRepository
         }
 
         // Numeric fields go through ToString and int.Parse, which accepts stored integers or
-        // numeric strings; a missing field or non-numeric text throws.
-        result = new ReportModel(int.Parse(document["OrganizationId"].ToString()) , int.Parse(document["WorkspaceId"].ToString()) , int.Parse(document["Id"].ToString()) , reportId,
-            document["Name"].ToString(), document["JobId"].ToString(), document["UserId"].ToString(),
-            int.Parse(document["ReportServerId"].ToString()), document["ETag"].ToString(), document["ReportType"].ToString(),
-            document["Source"].ToString(), document["ReportUrl"].ToString(), document["FilterOption"].ToString());
+        // numeric strings; a missing field or non-numeric text throws. A missing or null
+        // Permissions array gives null permissions.
+        var permissions = document.GetValue("Permissions", BsonNull.Value);
+        result = new ReportModel(reportId, document["Name"].ToString(), document["ReportUrl"].ToString(),
+            int.Parse(document["WorkspaceId"].ToString()), int.Parse(document["ReportServerId"].ToString()),
+            permissions.IsBsonNull ? null : permissions.AsBsonArray.Select(a => a.ToInt32()).ToList());
 
         // Later calls with the same tenant-scoped key return this model without a query.
         _memoryCache.Set(key, result);

@@ -20,6 +20,9 @@ class Program
         var identityConfig = new IdentityConfig();
         builder.Configuration.GetSection("IdentityConfig").Bind(identityConfig);
 
+        var versionSettings = new VersionSettings();
+        builder.Configuration.GetSection("VersionSettings").Bind(versionSettings);
+
         builder.Services.AddTransient<IHttpContextAccessor, HttpContextAccessor>();
 
         //Configs
@@ -33,7 +36,15 @@ class Program
         builder.Services.AddAuthorization();
 
         builder.Services.AddSingleton<MongoConfiguration>();
-        builder.Services.AddSingleton<IService, RestService>();
+        // Below version 3 users and workspaces live in the one configured database.
+        if (versionSettings.Version < 3)
+        {
+            builder.Services.AddSingleton<IService, MongoService>();
+        }
+        else
+        {
+            builder.Services.AddSingleton<IService, RestService>();
+        }
         builder.Services.AddSingleton<IMemoryCache, MemoryCache>();
         builder.Services.AddSingleton<IEncrypter, Encrypter>();
         builder.Services.AddSingleton<ICache, InMemoryCache>();

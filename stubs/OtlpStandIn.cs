@@ -1,0 +1,23 @@
+/*
+ * Stand-in for an OpenTelemetry collector: accepts OTLP/HTTP exports on /v1/traces and
+ * /v1/metrics and logs each one's path and size.
+ */
+namespace obvoVio.ReportingServices.Plugin.Stubs;
+
+public static class OtlpStandIn
+{
+    public static void Map(WebApplication app)
+    {
+        var logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("OtlpStandIn");
+        foreach (var path in new[] { "/v1/traces", "/v1/metrics" })
+        {
+            app.MapPost(path, async (HttpContext context) =>
+            {
+                using var buffer = new MemoryStream();
+                await context.Request.Body.CopyToAsync(buffer);
+                logger.LogInformation("otlp: {Path} {Size} bytes", context.Request.Path, buffer.Length);
+                return Results.Bytes(Array.Empty<byte>(), "application/x-protobuf");
+            });
+        }
+    }
+}
