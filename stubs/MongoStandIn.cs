@@ -44,11 +44,6 @@ public class MongoStandIn
         _ = AcceptAsync();
     }
 
-    public void Stop()
-    {
-        _listener.Stop();
-    }
-
     private async Task AcceptAsync()
     {
         while (true)
