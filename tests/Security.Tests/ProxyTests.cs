@@ -49,9 +49,9 @@ public class ProxyTests
     }
 
     [Theory]
-    [InlineData("stranger", HttpStatusCode.InternalServerError, "You don't have the permissions to see the report")]
-    [InlineData("outsider", HttpStatusCode.InternalServerError, "You don't have the permissions to see the report")]
-    [InlineData("nogroup", HttpStatusCode.InternalServerError, "You don't have the right group permissions to see the report")]
+    [InlineData("stranger", HttpStatusCode.InternalServerError, ReportSecurityValidatorTests.NoPermission)]
+    [InlineData("outsider", HttpStatusCode.InternalServerError, ReportSecurityValidatorTests.NoPermission)]
+    [InlineData("nogroup", HttpStatusCode.InternalServerError, ReportSecurityValidatorTests.NoGroup)]
     [InlineData("admin", HttpStatusCode.OK, DetailLink)]
     public async Task ValidatorDecidesWhoOpensTheReport(string username, HttpStatusCode status, string text)
     {

@@ -12,8 +12,8 @@ namespace obvoVio.ReportingServices.Plugin.Tests;
 
 public class ReportSecurityValidatorTests
 {
-    private const string NoPermission = "You don't have the permissions to see the report";
-    private const string NoGroup = "You don't have the right group permissions to see the report";
+    internal const string NoPermission = "You don't have the permissions to see the report";
+    internal const string NoGroup = "You don't have the right group permissions to see the report";
 
     private class CountingService : IService
     {
