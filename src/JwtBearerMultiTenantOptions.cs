@@ -29,17 +29,17 @@ namespace obvoVio.ReportingServices.Plugin
             var validIssuers = new List<string> { url };
 
             var configurationRetriever = new OpenIdConnectConfigurationRetriever();
-            var documentRetriever = new HttpDocumentRetriever { RequireHttps = false };
+            var documentRetriever = new HttpDocumentRetriever { RequireHttps = _identityOptions.RequireHttpsMetadata };
             var configurationManager = new ConfigurationManager<OpenIdConnectConfiguration>(validIssuers.Last() + "/.well-known/openid-configuration", configurationRetriever, documentRetriever);
             var configuration = configurationManager.GetConfigurationAsync().Result;
 
             if (!string.IsNullOrEmpty(configuration.Issuer) && !validIssuers.Contains(configuration.Issuer))
                 validIssuers.Add(configuration.Issuer);
 
-            options.RequireHttpsMetadata = false;
+            options.RequireHttpsMetadata = _identityOptions.RequireHttpsMetadata;
             options.TokenValidationParameters = new TokenValidationParameters
             {
-                ValidateAudience = false,
+                ValidateAudience = true,
                 ValidAudiences = _identityOptions.Scopes,
                 ValidateIssuer = true,
                 ValidIssuers = validIssuers,

@@ -51,7 +51,7 @@ public class OpenIdConnectOptionsInitializer : IConfigureNamedOptions<OpenIdConn
         options.ClientId = _identityConfig.ClientId;
         options.ClientSecret = string.IsNullOrEmpty(_identityConfig.ClientSecret) ? null : _encrypter.Decrypt(_identityConfig.ClientSecret);
         options.GetClaimsFromUserInfoEndpoint = true;
-        options.RequireHttpsMetadata = false;
+        options.RequireHttpsMetadata = _identityConfig.RequireHttpsMetadata;
         options.ResponseType = _identityConfig.ResponseType;
         options.SaveTokens = true;
         foreach (var scope in _identityConfig.Scopes)

@@ -98,7 +98,14 @@ public partial class ReverseProxyMiddleware
             var httpClient = GetHttpClient(reportServerConfig);
 
             var path = targetUri.IsProxy ? targetUri.RelativeUrl : report.RelativePath;
-            var uri = new Uri(new Uri(reportServerConfig.ReportServerUrl), path);
+            var serverUri = new Uri(reportServerConfig.ReportServerUrl);
+            var uri = new Uri(serverUri, path);
+            // A path that is an absolute address would replace the report server.
+            if (Uri.Compare(uri, serverUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+            {
+                await WriteErrorAsync("Invalid report server path", HttpStatusCode.BadRequest, context);
+                return;
+            }
 
             var requestMessage = await CreateTargetMessage(context, uri);
             using var responseMessage =
@@ -252,7 +259,7 @@ public partial class ReverseProxyMiddleware
             var split = context.Request.Headers.ContentType.ToString().Split(";");
             var mediaType = split[0].Trim(); // trim any leading whitespace from media type
             var encoding = EncodingHelper.GetRequestEncoding(context.Request.Headers.ContentType);
-            requestMessage.Content = new StringContent(body, encoding, mediaType ?? "application/x-www-form-urlencoded");
+            requestMessage.Content = new StringContent(body, encoding, mediaType == "" ? "application/x-www-form-urlencoded" : mediaType);
         }
 
         foreach (var header in context.Request.Headers)
@@ -281,7 +288,7 @@ public partial class ReverseProxyMiddleware
         if (responseMessage.StatusCode == HttpStatusCode.Found)
         {
             string uri = context.Response.Headers.Location.ToString();
-            var uriValue = new Uri(uri);
+            var uriValue = new Uri(responseMessage.RequestMessage!.RequestUri!, uri);
             var externalHost = _uriBuilder.BuildHostRequest(context.Request);
             var location = externalHost + "/proxy/" + reportId + uriValue.PathAndQuery;
             context.Response.Headers.Location = location;

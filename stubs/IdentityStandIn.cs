@@ -3,7 +3,7 @@
  * answers under any path prefix (the service adds "/{tenant}" to its Authority): the discovery
  * document and signing keys, connect/authorize (signs in the login_hint user, else the first, and
  * redirects back with a code), connect/token (authorization_code and password grants), and
- * connect/userinfo. It also serves the user service that RestService calls, answering the token's
+ * connect/userinfo; access tokens name each requested scope as an audience. It also serves the user service that RestService calls, answering the token's
  * user as UserModel JSON. Users come from users.json; tokens are RS256 JWTs signed with an RSA key
  * made at start.
  */
@@ -21,7 +21,7 @@ public class IdentityStandIn
     private readonly List<JsonObject> _users;
     private readonly string? _clientSecret;
     private readonly RsaSecurityKey _key = new(RSA.Create(2048)) { KeyId = Guid.NewGuid().ToString("N") };
-    private readonly ConcurrentDictionary<string, (JsonObject User, string? Nonce, string? ClientId, string Issuer)> _codes = new();
+    private readonly ConcurrentDictionary<string, (JsonObject User, string? Nonce, string? ClientId, string Issuer, string? Scope)> _codes = new();
     private readonly JsonWebTokenHandler _tokenHandler = new();
 
     public IdentityStandIn(string usersFile, string? clientSecret)
@@ -107,7 +107,7 @@ public class IdentityStandIn
             return Results.BadRequest("unknown user");
         }
         var code = Guid.NewGuid().ToString("N");
-        _codes[code] = (user, query["nonce"], query["client_id"], issuer);
+        _codes[code] = (user, query["nonce"], query["client_id"], issuer, query["scope"]);
         var separator = redirectUri.Contains('?') ? "&" : "?";
         return Results.Redirect($"{redirectUri}{separator}code={code}&state={Uri.EscapeDataString(query["state"].ToString())}");
     }
@@ -132,7 +132,7 @@ public class IdentityStandIn
             }
             return Results.Json(new
             {
-                access_token = CreateToken(grant.User, grant.Issuer, new Dictionary<string, object>()),
+                access_token = CreateToken(grant.User, grant.Issuer, Audiences(grant.Scope)),
                 id_token = CreateToken(grant.User, grant.Issuer, idClaims),
                 token_type = "Bearer",
                 expires_in = 3600
@@ -147,12 +147,17 @@ public class IdentityStandIn
             }
             return Results.Json(new
             {
-                access_token = CreateToken(user, issuer, new Dictionary<string, object>()),
+                access_token = CreateToken(user, issuer, Audiences(form["scope"])),
                 token_type = "Bearer",
                 expires_in = 3600
             });
         }
         return TokenError("unsupported_grant_type");
+    }
+
+    private static Dictionary<string, object> Audiences(string? scope)
+    {
+        return new Dictionary<string, object> { ["aud"] = (scope ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries) };
     }
 
     private static IResult TokenError(string error)

@@ -1,6 +1,7 @@
 /*
  * Identity provider settings bound from configuration. Strings default to empty and Scopes
  * defaults to an empty array, so unset values are never null. Only ClientSecret is nullable.
+ * RequireHttpsMetadata defaults to true: discovery and signing keys are fetched over https only.
  */
 namespace obvoVio.ReportingServices.Plugin.Configs
 {
@@ -13,5 +14,6 @@ namespace obvoVio.ReportingServices.Plugin.Configs
         public string[] Scopes { get; set; } = Array.Empty<string>();
         public string UserInfo { get; set; } = "";
         public bool UseTenant { get; set; }
+        public bool RequireHttpsMetadata { get; set; } = true;
     }
 }

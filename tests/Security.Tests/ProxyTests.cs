@@ -79,6 +79,17 @@ public class ProxyTests
     }
 
     [Fact]
+    public async Task ProxyPathNamingAnotherServerIsRefused()
+    {
+        var client = Service.Client(await Service.StartAsync());
+
+        var response = await Service.GetAsync(client, "/proxy/sales/http://127.0.0.1:5101/acme/.well-known/openid-configuration", "member");
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.DoesNotContain("issuer", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task VersionTwoOpensTheReportWithTheUserFromMongoService()
     {
         var factory = await Service.StartAsync(("VersionSettings:Version", "2"), ("MongoSettings:EncryptedConnectionString", Service.AcmeConnectionString));

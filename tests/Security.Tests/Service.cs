@@ -39,15 +39,16 @@ internal static class Service
         });
     }
 
-    // A bearer token from the identity provider's password grant.
-    public static async Task<string> TokenAsync(string username)
+    // A bearer token from the identity provider's password grant, for the configured scopes.
+    public static async Task<string> TokenAsync(string username, string scope = "openid profile")
     {
         using var http = new HttpClient();
         var response = await http.PostAsync("http://127.0.0.1:5101/acme/connect/token", new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["grant_type"] = "password",
             ["username"] = username,
-            ["password"] = username
+            ["password"] = username,
+            ["scope"] = scope
         }));
         response.EnsureSuccessStatusCode();
         return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("access_token").GetString()!;

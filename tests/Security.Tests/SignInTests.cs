@@ -31,7 +31,7 @@ public class SignInTests
     }
 
     [Fact]
-    public async Task BearerTokenIsAcceptedAndOneSignedByAnotherKeyIsRefused()
+    public async Task BearerTokenIsAcceptedAndOneSignedByAnotherKeyOrForAnotherApiIsRefused()
     {
         var client = Service.Client(await Service.StartAsync());
         var forged = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
@@ -46,8 +46,21 @@ public class SignInTests
         accepted.Headers.Authorization = new("Bearer", await Service.TokenAsync("member"));
         var refused = new HttpRequestMessage(HttpMethod.Get, "/authorize/forward?url=/api/sales");
         refused.Headers.Authorization = new("Bearer", forged);
+        var otherApi = new HttpRequestMessage(HttpMethod.Get, "/authorize/forward?url=/api/sales");
+        otherApi.Headers.Authorization = new("Bearer", await Service.TokenAsync("member", "billing"));
 
         Assert.Equal("/api/sales", (await client.SendAsync(accepted)).Headers.Location!.ToString());
         Assert.StartsWith("http://127.0.0.1:5101/acme/connect/authorize?", (await client.SendAsync(refused)).Headers.Location!.ToString());
+        Assert.StartsWith("http://127.0.0.1:5101/acme/connect/authorize?", (await client.SendAsync(otherApi)).Headers.Location!.ToString());
+    }
+
+    [Fact]
+    public async Task BearerTokenIsRefusedWhenHttpsMetadataIsRequiredOfAnHttpAuthority()
+    {
+        var client = Service.Client(await Service.StartAsync(("IdentityConfig:RequireHttpsMetadata", "true")));
+
+        var response = await Service.GetAsync(client, "/authorize/forward?url=/api/sales", "member");
+
+        Assert.NotEqual("/api/sales", response.Headers.Location?.ToString());
     }
 }
