@@ -3,9 +3,9 @@
  * answers under any path prefix (the service adds "/{tenant}" to its Authority): the discovery
  * document and signing keys, connect/authorize (signs in the login_hint user, else the first, and
  * redirects back with a code), connect/token (authorization_code and password grants), and
- * connect/userinfo; access tokens name each requested scope as an audience. It also serves the user service that RestService calls, answering the token's
- * user as UserModel JSON. Users come from users.json; tokens are RS256 JWTs signed with an RSA key
- * made at start.
+ * connect/userinfo; access tokens name each requested scope as an audience. It also serves the
+ * user service that RestService calls, answering the token's user as UserModel JSON. Users come
+ * from users.json; tokens are RS256 JWTs signed with an RSA key made at start.
  */
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
