@@ -1,5 +1,5 @@
 /*
- * Supplies the encrypted MongoDB connection string that MongoReporitory decrypts. Below version 3
+ * Supplies the encrypted MongoDB connection string that MongoRepository decrypts. Below version 3
  * that is the configured string itself. From version 3 the configured string is decrypted to open
  * a central database, whose Organizations collection holds each organization's own connection
  * string by Name. That string is returned as stored.

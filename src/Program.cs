@@ -50,7 +50,7 @@ class Program
         builder.Services.AddSingleton<ICache, InMemoryCache>();
 
         builder.Services.AddSingleton<IReportSecurityValidator, ReportSecurityValidator>();
-        builder.Services.AddSingleton<IRepository, MongoReporitory>();
+        builder.Services.AddSingleton<IRepository, MongoRepository>();
         builder.Services.AddSingleton<IUriBuilder, BaseUriBuilder>();
 
         //token autentication

@@ -1,5 +1,5 @@
 /*
- * MongoReporitory as the program's own services build it, against the MongoDB stand-in: reports and
+ * MongoRepository as the program's own services build it, against the MongoDB stand-in: reports and
  * their report servers by the Plugins path and the standalone path, per tenant from version 3 and
  * from the one database below it.
  */

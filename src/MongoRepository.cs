@@ -15,7 +15,7 @@ using MongoDB.Driver.Linq;
 using Microsoft.Extensions.Options;
 namespace obvoVio.ReportingServices.Plugin;
 
-public class MongoReporitory : IRepository
+public class MongoRepository : IRepository
 {
     private readonly VersionSettings _versionSettings;
     private readonly MongoConfiguration _mongoConfiguration;
@@ -23,7 +23,7 @@ public class MongoReporitory : IRepository
     private readonly IEncrypter _encrypter;
     private readonly TenantProvider _tenantProvider;
 
-    public MongoReporitory(IOptions<VersionSettings> versionSettings , MongoConfiguration mongoConfiguration , ICache memoryCache , IEncrypter encrypter, TenantProvider tenantProvider)
+    public MongoRepository(IOptions<VersionSettings> versionSettings , MongoConfiguration mongoConfiguration , ICache memoryCache , IEncrypter encrypter, TenantProvider tenantProvider)
     {
         _versionSettings = versionSettings?.Value ?? throw new ArgumentNullException(nameof(versionSettings));
         _mongoConfiguration = mongoConfiguration;
