@@ -9,6 +9,7 @@
 using obvoVio.ReportingServices.Plugin.Abstractions;
 using obvoVio.ReportingServices.Plugin.Configs;
 using obvoVio.ReportingServices.Plugin.Models;
+using obvoVio.ReportingServices.Plugin.Resources;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Linq;
@@ -41,7 +42,7 @@ public class MongoRepository : IRepository
         var mongoUrlBuilder = new MongoUrl(connectionString);
         var mongoClient = new MongoClient(mongoUrlBuilder);
         var mongoDatabase = mongoClient.GetDatabase(mongoUrlBuilder.DatabaseName);
-        var reportCollection = mongoDatabase.GetCollection<BsonDocument>("Reports");
+        var reportCollection = mongoDatabase.GetCollection<BsonDocument>(MongoCollectionNames.REPORTS_COLLECTION_NAME);
 
         // For report "r1", version 3 and tenant "t", the key is "tenant::t::reports_r1"; below
         // version 3 it is just "reports_r1".
@@ -109,8 +110,8 @@ public class MongoRepository : IRepository
         var mongoUrlBuilder = new MongoUrl(connectionString);
         var mongoClient = new MongoClient(mongoUrlBuilder);
         var mongoDatabase = mongoClient.GetDatabase(mongoUrlBuilder.DatabaseName);
-        var serverCollection = mongoDatabase.GetCollection<BsonDocument>("ReportServerConfiguration");
-        var orgCollection = mongoDatabase.GetCollection<BsonDocument>("Organization_Organization");
+        var serverCollection = mongoDatabase.GetCollection<BsonDocument>(MongoCollectionNames.REPORT_SERVER_CONFIGURATION_COLLECTION_NAME);
+        var orgCollection = mongoDatabase.GetCollection<BsonDocument>(MongoCollectionNames.ORGANIZATION_COLLECTION_NAME);
 
         var key = ScopeKeyToTenant(BuildReportServerConfigKey(reportServerId));
         // A miss or a cached null both lead to a fresh load.

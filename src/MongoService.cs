@@ -9,6 +9,7 @@
 using obvoVio.ReportingServices.Plugin.Abstractions;
 using obvoVio.ReportingServices.Plugin.Configs;
 using obvoVio.ReportingServices.Plugin.Models;
+using obvoVio.ReportingServices.Plugin.Resources;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
 using MongoDB.Bson;
@@ -35,8 +36,8 @@ public class MongoService : IService
         var mongoUrlBuilder = new MongoUrl(mongoUrl);
         var mongoClient = new MongoClient(mongoUrlBuilder);
         var mongoDatabase = mongoClient.GetDatabase(mongoUrlBuilder.DatabaseName);
-        _workspaces = mongoDatabase.GetCollection<BsonDocument>("Workspace_Workspace");
-        _users = mongoDatabase.GetCollection<BsonDocument>("Organization_User");
+        _workspaces = mongoDatabase.GetCollection<BsonDocument>(MongoCollectionNames.WORKSPACE_COLLECTION_NAME);
+        _users = mongoDatabase.GetCollection<BsonDocument>(MongoCollectionNames.ORGANIZATION_USERS_COLLECTION_NAME);
 
         _httpContextAccessor = httpContextAccessor;
         _claimsResolver = claimsResolver;
