@@ -27,9 +27,7 @@ namespace obvoVio.ReportingServices.Plugin
                 scheme = "https";
             }
 
-            var baseRequestUrl = $"{scheme}://{host}{pathBase}";
-
-            return baseRequestUrl;
+            return $"{scheme}://{host}{pathBase}";
         }
     }
 }

@@ -31,8 +31,7 @@ namespace obvoVio.ReportingServices.Plugin
 
                 if (response.IsSuccessStatusCode)
                 {
-                    string? json = await response.Content.ReadAsStringAsync();
-                    return json;
+                    return await response.Content.ReadAsStringAsync();
                 }
                 string error = await response.Content.ReadAsStringAsync();
                 throw new Exception(error);
@@ -45,8 +44,7 @@ namespace obvoVio.ReportingServices.Plugin
 
             if (string.IsNullOrEmpty(jsonResult))
             {
-                string? json = await GetJsonClaims(context);
-                jsonResult = json;
+                jsonResult = await GetJsonClaims(context);
                 context.Session.SetString(accessToken, jsonResult);
             }
 

@@ -36,9 +36,7 @@ namespace obvoVio.ReportingServices.Plugin
         /// <returns></returns>
         public bool TryGetValue<TItem>(string key, out TItem? value)
         {
-            object? cachedValue;
-            var success = _memoryCache.TryGetValue(key, out cachedValue);
-            if (success)
+            if (_memoryCache.TryGetValue(key, out object? cachedValue))
             {
                 if (cachedValue == null)
                 {

@@ -92,14 +92,12 @@ public class MongoRepository : IRepository
         else
         {
             var organizationName = _tenantProvider.GetCurrentTenant();
-            var tmp = await _mongoConfiguration.GetOrganizationConnectionAsync(organizationName);
             // A null result means no organization has this tenant's name.
-            connectionString = tmp ?? throw new Exception("organization not found");
+            connectionString = await _mongoConfiguration.GetOrganizationConnectionAsync(organizationName) ?? throw new Exception("organization not found");
         }
         
         // Both sources hold the string encrypted, so it is decrypted on both paths.
-        var decryptedConnectionString = _encrypter.Decrypt(connectionString);
-        return decryptedConnectionString;
+        return _encrypter.Decrypt(connectionString);
     }
 
     public async Task<ReportServerConfiguration?> GetReportServerConfigurationAsync(int reportServerId)
@@ -186,10 +184,7 @@ public class MongoRepository : IRepository
 
     private static string BuildReportKey(string reportId)
     {
-        var key = "reports_" + reportId;
-        
-        
-        return key;
+        return "reports_" + reportId;
     }
 
     /// <summary>
@@ -197,9 +192,7 @@ public class MongoRepository : IRepository
     /// </summary>
     private static string BuildReportServerConfigKey(int reportServerId)
     {
-        var key = $"reportserverconfig__{reportServerId}";
-
-        return key;
+        return $"reportserverconfig__{reportServerId}";
     }
 
 }

@@ -194,16 +194,14 @@ public partial class ReverseProxyMiddleware
         if (context.Request.Headers["X-MicrosoftAjax"] == "Delta=true" ||
             IsContentOfType(responseMessage, _contentsToCheck))
         {
-            var content = await responseMessage.Content.ReadAsStringAsync();
-
-            var responseBody = content;
+            var responseBody = await responseMessage.Content.ReadAsStringAsync();
             if (responseBody.StartsWith("1|"))
             {
-                responseBody = RewriteUpdatePanelBody(responseBody, reportId, (string)context.Request.PathBase);
+                responseBody = RewriteUpdatePanelBody(responseBody, reportId, context.Request.PathBase);
             }
             else
             {
-                responseBody = RewriteHtml(responseBody, reportId, (string)context.Request.PathBase);
+                responseBody = RewriteHtml(responseBody, reportId, context.Request.PathBase);
             }
 
             context.Response.Headers.Remove("Content-Length");
