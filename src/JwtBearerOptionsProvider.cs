@@ -10,11 +10,11 @@ namespace obvoVio.ReportingServices.Plugin
         private readonly IOptionsFactory<JwtBearerOptions> _optionsFactory;
         private readonly TenantProvider _tenantResolver;
 
-        public JwtBearerOptionsProvider(IOptionsFactory<JwtBearerOptions> optionsFactory, TenantProvider httpContextAccessor)
+        public JwtBearerOptionsProvider(IOptionsFactory<JwtBearerOptions> optionsFactory, TenantProvider tenantProvider)
         {
             _cache = new ConcurrentDictionary<(string, string), Lazy<JwtBearerOptions>>();
             _optionsFactory = optionsFactory;
-            _tenantResolver = httpContextAccessor;
+            _tenantResolver = tenantProvider;
         }
 
         public JwtBearerOptions CurrentValue => Get(Microsoft.Extensions.Options.Options.DefaultName);

@@ -37,10 +37,10 @@ public class MongoConfiguration
     public async Task<string?> GetOrganizationConnectionAsync(string identifier)
     {
         // The configured string is decrypted here only to reach the central database.
-        var encryptedConnectionString = _encrypter.Decrypt(_mongoSettings.EncryptedConnectionString);
-        var mongoUrlBuilder = new MongoUrl(encryptedConnectionString);
-        var mongoClient = new MongoClient(mongoUrlBuilder);
-        var mongoDatabase = mongoClient.GetDatabase(mongoUrlBuilder.DatabaseName);
+        var connectionString = _encrypter.Decrypt(_mongoSettings.EncryptedConnectionString);
+        var mongoUrl = new MongoUrl(connectionString);
+        var mongoClient = new MongoClient(mongoUrl);
+        var mongoDatabase = mongoClient.GetDatabase(mongoUrl.DatabaseName);
         var orgCollection = mongoDatabase.GetCollection<BsonDocument>("Organizations");
 
         var organization = await orgCollection

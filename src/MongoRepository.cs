@@ -39,9 +39,9 @@ public class MongoRepository : IRepository
         // cached report costs an Organizations lookup and fails if the tenant is unknown.
         var connectionString = await GetConnectionStringAsync();
 
-        var mongoUrlBuilder = new MongoUrl(connectionString);
-        var mongoClient = new MongoClient(mongoUrlBuilder);
-        var mongoDatabase = mongoClient.GetDatabase(mongoUrlBuilder.DatabaseName);
+        var mongoUrl = new MongoUrl(connectionString);
+        var mongoClient = new MongoClient(mongoUrl);
+        var mongoDatabase = mongoClient.GetDatabase(mongoUrl.DatabaseName);
         var reportCollection = mongoDatabase.GetCollection<BsonDocument>(MongoCollectionNames.REPORTS_COLLECTION_NAME);
 
         // For report "r1", version 3 and tenant "t", the key is "tenant::t::reports_r1"; below
@@ -105,9 +105,9 @@ public class MongoRepository : IRepository
 
         var connectionString =await GetConnectionStringAsync();
         
-        var mongoUrlBuilder = new MongoUrl(connectionString);
-        var mongoClient = new MongoClient(mongoUrlBuilder);
-        var mongoDatabase = mongoClient.GetDatabase(mongoUrlBuilder.DatabaseName);
+        var mongoUrl = new MongoUrl(connectionString);
+        var mongoClient = new MongoClient(mongoUrl);
+        var mongoDatabase = mongoClient.GetDatabase(mongoUrl.DatabaseName);
         var serverCollection = mongoDatabase.GetCollection<BsonDocument>(MongoCollectionNames.REPORT_SERVER_CONFIGURATION_COLLECTION_NAME);
         var orgCollection = mongoDatabase.GetCollection<BsonDocument>(MongoCollectionNames.ORGANIZATION_COLLECTION_NAME);
 

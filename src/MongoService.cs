@@ -32,10 +32,10 @@ public class MongoService : IService
         // Missing options or a null connection string stop construction with
         // ArgumentNullException, so the collections below are always set once an instance exists.
         var rawMongoUrl = (mongoSettings?.Value?.EncryptedConnectionString) ?? throw new ArgumentNullException(nameof(mongoSettings));
-        var mongoUrl = encrypter.Decrypt(rawMongoUrl);
-        var mongoUrlBuilder = new MongoUrl(mongoUrl);
-        var mongoClient = new MongoClient(mongoUrlBuilder);
-        var mongoDatabase = mongoClient.GetDatabase(mongoUrlBuilder.DatabaseName);
+        var connectionString = encrypter.Decrypt(rawMongoUrl);
+        var mongoUrl = new MongoUrl(connectionString);
+        var mongoClient = new MongoClient(mongoUrl);
+        var mongoDatabase = mongoClient.GetDatabase(mongoUrl.DatabaseName);
         _workspaces = mongoDatabase.GetCollection<BsonDocument>(MongoCollectionNames.WORKSPACE_COLLECTION_NAME);
         _users = mongoDatabase.GetCollection<BsonDocument>(MongoCollectionNames.ORGANIZATION_USERS_COLLECTION_NAME);
 

@@ -24,14 +24,14 @@ public class OpenIdConnectOptionsInitializer : IConfigureNamedOptions<OpenIdConn
         IDataProtectionProvider dataProtectionProvider,
         IOptions<IdentityConfig> identityConfig,
         TenantProvider tenantProvider,
-        IUriBuilder configuration,
+        IUriBuilder uriBuilder,
         IEncrypter encrypter)
     {
         _encrypter = encrypter;
         _dataProtectionProvider = dataProtectionProvider;
         _identityConfig = identityConfig.Value;
         _tenantProvider = tenantProvider;
-        _urlBuilder = configuration;
+        _urlBuilder = uriBuilder;
     }
 
     /// <summary>
