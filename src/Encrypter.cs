@@ -27,7 +27,7 @@ namespace obvoVio.ReportingServices.Plugin
                 var pemText = File.ReadAllText(_config.PemPath);
                 rsa.ImportFromPem(pemText);
 
-                // Decrypt key and IVF
+                // Decrypt key and IV
                 var key = rsa.Decrypt(Convert.FromBase64String(_config.EncrypterSymmetricKey), RSAEncryptionPadding.Pkcs1);
                 var iv = rsa.Decrypt(Convert.FromBase64String(_config.EncrypterIV), RSAEncryptionPadding.Pkcs1);
 

@@ -53,7 +53,7 @@ class Program
         builder.Services.AddSingleton<IRepository, MongoRepository>();
         builder.Services.AddSingleton<IUriBuilder, BaseUriBuilder>();
 
-        //token autentication
+        //token authentication
         builder.Services.AddDistributedMemoryCache();
 
         builder.Services.AddSession(options =>
