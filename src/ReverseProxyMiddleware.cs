@@ -28,7 +28,7 @@ public partial class ReverseProxyMiddleware
 
     private static readonly HashSet<string> _panelTypes = new HashSet<string>()
     {
-        "updatePanel", "hiddenField", "hiddenField",
+        "updatePanel", "hiddenField",
         "asyncPostBackControlIDs", "postBackControlIDs", "updatePanelIDs",
         "childUpdatePanelIDs", "panelsToRefreshIDs", "asyncPostBackTimeout",
         "formAction", "pageTitle", "scriptBlock", "scriptStartupBlock"
